@@ -6,8 +6,8 @@
 #   ./build.sh start [...]  construye y abre IxroTo.exe con esas opciones
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build src/IxroTo.csproj -c Release -nologo -v q
-dotnet build stubs/runtime/node.csproj -c Release -nologo -v q
+dotnet build src/IxroTo.csproj -c Release -nologo -v q >&2
+dotnet build stubs/runtime/node.csproj -c Release -nologo -v q >&2
 rm -rf dist
 mkdir -p dist/runtime
 cp src/bin/Release/net48/IxroTo.exe dist/

@@ -600,7 +600,9 @@ static class Lanzador
             Process p = Process.GetProcessById(pid);
             // This only checks that the PID belongs to a live process named node*. A recycled PID
             // of an unrelated node process would pass, which is why Responde is also required.
-            return !p.HasExited && p.ProcessName.ToLowerInvariant().StartsWith("node");
+            // Mono da la ruta entera como nombre de su propio hijo cuando este ha pasado a ser
+            // node: se mira solo el nombre del archivo.
+            return !p.HasExited && Path.GetFileName(p.ProcessName).ToLowerInvariant().StartsWith("node");
         }
         catch { return false; }
     }

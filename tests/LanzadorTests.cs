@@ -171,6 +171,8 @@ public sealed class LanzadorTests : IDisposable
             for (int i = 0; i < 120 && !File.Exists(llamadas); i++) Thread.Sleep(500);
             int puerto = ServidorJson().GetProperty("puerto").GetInt32();
             Assert.StartsWith("--app=http://127.0.0.1:" + puerto + "/ ", File.ReadAllText(llamadas));
+            // El vigía mira cada 10 s: con el motor en marcha la bandeja sigue.
+            Assert.False(ventana.WaitForExit(25000), "la bandeja se ha ido con el motor en marcha");
 
             Assert.Equal(0, Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--cerrar", "--sin-ventana").codigo);
             Assert.True(ventana.WaitForExit(30000), "la bandeja sigue abierta con el motor cerrado");
