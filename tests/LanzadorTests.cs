@@ -105,8 +105,15 @@ public sealed class LanzadorTests : IDisposable
     [Fact]
     public void InstalaYActualizaEnLaCarpetaDelUsuario()
     {
-        string destino = Path.Combine(raiz, "programas", "IxroTo");
-        entorno["IXROTO_PROGRAMAS"] = destino;
+        // Donde no se puede copiar (la carpeta de programas es un archivo) sale con 4.
+        File.WriteAllText(Path.Combine(raiz, "programas"), "");
+        entorno["IXROTO_PROGRAMAS"] = Path.Combine(raiz, "programas", "IxroTo");
+        var fallido = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--instalar", "--sin-ventana");
+        Assert.Equal(4, fallido.codigo);
+        Assert.Contains("No he podido copiar IxroTo", fallido.errores);
+
+        File.Delete(Path.Combine(raiz, "programas"));
+        string destino = entorno["IXROTO_PROGRAMAS"];
         var (codigo, salida, errores) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--instalar", "--sin-ventana");
         Assert.True(codigo == 0, errores);
         Assert.Equal(destino, salida);
