@@ -11,6 +11,7 @@ using Xunit;
 public sealed class LanzadorTests : IDisposable
 {
     static readonly string Dist = BuscarDist();
+    static readonly string Exe = Path.Combine(Dist, "IxroTo.exe");
     readonly string raiz = Directory.CreateTempSubdirectory("ixroto-").FullName;
     readonly Dictionary<string, string> entorno = new Dictionary<string, string>();
     string Datos => Path.Combine(raiz, "datos");
@@ -23,7 +24,7 @@ public sealed class LanzadorTests : IDisposable
 
     public void Dispose()
     {
-        Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--cerrar", "--sin-ventana");
+        Ejecutar(Exe, "--cerrar", "--sin-ventana");
         try { Directory.Delete(raiz, true); } catch { }
     }
 
@@ -80,12 +81,12 @@ public sealed class LanzadorTests : IDisposable
     [Fact]
     public void SinVentanaImprimeElPuertoYReusaElMotor()
     {
-        var (codigo, salida, _) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--sin-ventana");
+        var (codigo, salida, _) = Ejecutar(Exe, "--sin-ventana");
         Assert.Equal(0, codigo);
         int puerto = int.Parse(salida);
         Assert.True(Responde(puerto));
 
-        var (codigo2, salida2, _) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--sin-ventana");
+        var (codigo2, salida2, _) = Ejecutar(Exe, "--sin-ventana");
         Assert.Equal(0, codigo2);
         Assert.Equal(puerto, int.Parse(salida2));
     }
@@ -93,13 +94,13 @@ public sealed class LanzadorTests : IDisposable
     [Fact]
     public void CerrarParaElMotor()
     {
-        int puerto = int.Parse(Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--sin-ventana").salida);
+        int puerto = int.Parse(Ejecutar(Exe, "--sin-ventana").salida);
 
-        Assert.Equal(0, Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--cerrar", "--sin-ventana").codigo);
+        Assert.Equal(0, Ejecutar(Exe, "--cerrar", "--sin-ventana").codigo);
         Assert.False(Responde(puerto));
         Assert.False(File.Exists(Path.Combine(Datos, "parar")));
         // Ya cerrado, cerrar otra vez no es un error.
-        Assert.Equal(0, Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--cerrar", "--sin-ventana").codigo);
+        Assert.Equal(0, Ejecutar(Exe, "--cerrar", "--sin-ventana").codigo);
     }
 
     [Fact]
@@ -108,13 +109,13 @@ public sealed class LanzadorTests : IDisposable
         // Donde no se puede copiar (la carpeta de programas es un archivo) sale con 4.
         File.WriteAllText(Path.Combine(raiz, "programas"), "");
         entorno["IXROTO_PROGRAMAS"] = Path.Combine(raiz, "programas", "IxroTo");
-        var fallido = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--instalar", "--sin-ventana");
+        var fallido = Ejecutar(Exe, "--instalar", "--sin-ventana");
         Assert.Equal(4, fallido.codigo);
         Assert.Contains("No he podido copiar IxroTo", fallido.errores);
 
         File.Delete(Path.Combine(raiz, "programas"));
         string destino = entorno["IXROTO_PROGRAMAS"];
-        var (codigo, salida, errores) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--instalar", "--sin-ventana");
+        var (codigo, salida, errores) = Ejecutar(Exe, "--instalar", "--sin-ventana");
         Assert.True(codigo == 0, errores);
         Assert.Equal(destino, salida);
         foreach (string parte in new[] { "IxroTo.exe", "runtime/node.exe", "app/package.json" })
@@ -123,7 +124,7 @@ public sealed class LanzadorTests : IDisposable
         Assert.True(Responde(int.Parse(instalado.salida)));
 
         // Actualizar con el motor de la instalada en marcha: se para, se cambia y no quedan restos.
-        var (codigo2, salida2, errores2) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--instalar", "--sin-ventana");
+        var (codigo2, salida2, errores2) = Ejecutar(Exe, "--instalar", "--sin-ventana");
         Assert.True(codigo2 == 0, errores2);
         Assert.Equal(destino, salida2);
         Assert.Equal(new[] { "IxroTo" }, Directory.GetFileSystemEntries(Path.GetDirectoryName(destino)).Select(Path.GetFileName));
@@ -135,7 +136,7 @@ public sealed class LanzadorTests : IDisposable
     public void SinLasPartesDelProgramaLoDiceYSaleCon2()
     {
         string solo = Directory.CreateDirectory(Path.Combine(raiz, "solo")).FullName;
-        File.Copy(Path.Combine(Dist, "IxroTo.exe"), Path.Combine(solo, "IxroTo.exe"));
+        File.Copy(Exe, Path.Combine(solo, "IxroTo.exe"));
         var (codigo, _, errores) = Ejecutar(Path.Combine(solo, "IxroTo.exe"), "--sin-ventana");
         Assert.Equal(2, codigo);
         Assert.Contains("Falta parte del programa", errores);
@@ -148,7 +149,7 @@ public sealed class LanzadorTests : IDisposable
         // El MOTIVO de un arranque anterior no cuenta.
         Directory.CreateDirectory(Path.Combine(Datos, "servidor.json"));
         File.WriteAllText(Path.Combine(Datos, "registro.txt"), "===== IxroTo arrancando antes\nMOTIVO: motivo viejo\n");
-        var (codigo, _, errores) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--sin-ventana");
+        var (codigo, _, errores) = Ejecutar(Exe, "--sin-ventana");
         Assert.Equal(1, codigo);
         string motivo = File.ReadAllLines(Path.Combine(Datos, "registro.txt")).Last(l => l.StartsWith("MOTIVO: "));
         Assert.NotEqual("MOTIVO: motivo viejo", motivo);
@@ -172,7 +173,7 @@ public sealed class LanzadorTests : IDisposable
         File.WriteAllText(Path.Combine(Datos, "lanzador.txt"), "accesos=no\r\n");
         entorno["HOME"] = Path.Combine(raiz, "casa");
 
-        using Process ventana = Lanzar(Path.Combine(Dist, "IxroTo.exe"), "--no-instalar");
+        using Process ventana = Lanzar(Exe, "--no-instalar");
         try
         {
             for (int i = 0; i < 120 && !File.Exists(llamadas); i++) Thread.Sleep(500);
@@ -181,7 +182,7 @@ public sealed class LanzadorTests : IDisposable
             // El vigía mira cada 10 s: con el motor en marcha la bandeja sigue.
             Assert.False(ventana.WaitForExit(25000), "la bandeja se ha ido con el motor en marcha");
 
-            Assert.Equal(0, Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--cerrar", "--sin-ventana").codigo);
+            Assert.Equal(0, Ejecutar(Exe, "--cerrar", "--sin-ventana").codigo);
             Assert.True(ventana.WaitForExit(30000), "la bandeja sigue abierta con el motor cerrado");
         }
         finally { if (!ventana.HasExited) ventana.Kill(); }
@@ -190,7 +191,7 @@ public sealed class LanzadorTests : IDisposable
     [Fact]
     public void ProbarUiCreaLasPiezasDeLaInterfaz()
     {
-        var (codigo, salida, _) = Ejecutar(Path.Combine(Dist, "IxroTo.exe"), "--probar-ui");
+        var (codigo, salida, _) = Ejecutar(Exe, "--probar-ui");
         Assert.Equal(0, codigo);
         Assert.Equal("ui ok", salida);
     }
