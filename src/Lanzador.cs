@@ -94,7 +94,7 @@ static class Lanzador
         // stripped so that path comparisons and the mutex hash stay stable.
         string datos = Environment.GetEnvironmentVariable("IXROTO_DATOS");
         Datos = Path.GetFullPath(string.IsNullOrEmpty(datos)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Titulo)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "WillyCont")
             : datos).TrimEnd('\\');
 
         try { SetProcessDPIAware(); } catch { }

@@ -14,10 +14,11 @@ public sealed class LanzadorTests : IDisposable
     static readonly string Exe = Path.Combine(Dist, "IxroTo.exe");
     readonly string raiz = Directory.CreateTempSubdirectory("ixroto-").FullName;
     readonly Dictionary<string, string> entorno = new Dictionary<string, string>();
-    string Datos => Path.Combine(raiz, "datos");
+    string Datos;
 
     public LanzadorTests()
     {
+        Datos = Path.Combine(raiz, "datos");
         Directory.CreateDirectory(Datos);
         entorno["IXROTO_DATOS"] = Datos;
     }
@@ -89,6 +90,19 @@ public sealed class LanzadorTests : IDisposable
         var (codigo2, salida2, _) = Ejecutar(Exe, "--sin-ventana");
         Assert.Equal(0, codigo2);
         Assert.Equal(puerto, int.Parse(salida2));
+    }
+
+    [Fact]
+    public void SinVariableLosDatosVanAWillyCont()
+    {
+        // Sin IXROTO_DATOS, lanzador y motor usan %USERPROFILE%\WillyCont (bajo Mono, $HOME).
+        entorno.Remove("IXROTO_DATOS");
+        entorno["HOME"] = raiz;
+        Datos = Path.Combine(raiz, "WillyCont");
+
+        var (codigo, salida, errores) = Ejecutar(Exe, "--sin-ventana");
+        Assert.True(codigo == 0, errores);
+        Assert.Equal(int.Parse(salida), ServidorJson().GetProperty("puerto").GetInt32());
     }
 
     [Fact]

@@ -8,7 +8,7 @@ import { createServer, get } from 'node:http';
 import { homedir } from 'node:os';
 import { join } from 'node:path';
 
-const datos = process.env.IXROTO_DATOS || join(homedir(), 'IxroTo');
+const datos = process.env.IXROTO_DATOS || join(homedir(), 'WillyCont');
 const registro = join(datos, 'registro.txt');
 const servidorJson = join(datos, 'servidor.json');
 const log = (linea) => appendFileSync(registro, linea + '\n');
