@@ -975,9 +975,9 @@ static class Lanzador
             tsc.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { descripcion });
             tsc.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { icono + ",0" });
             tsc.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
-            System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
+            Marshal.FinalReleaseComObject(sc);
         }
-        finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
+        finally { Marshal.FinalReleaseComObject(shell); }
     }
 
     // ------------------------------------------------------------------
